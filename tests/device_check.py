@@ -1,0 +1,40 @@
+#!/usr/bin/env python3
+"""Device check: runs the example under Wine with the sound-device stand-in (stubs/wine/run) and
+fails unless frames were captured and rendered and the output holds the input's 440 Hz tone."""
+import os, re, struct, subprocess, sys, tempfile
+
+RUN = os.path.join(os.path.dirname(os.path.abspath(__file__)), '..', 'stubs', 'wine', 'run')
+RUNS = [
+    ['wasapi', 'directsound', '48000', '2', '3'],
+    ['wave', 'wave', '48000', '2', '3'],
+    ['wasapi', 'wasapi', '16000', '1', '3'],  # not the device's format: WASAPI capture converts
+]
+
+
+def tone(path, rate=44100):
+    """The seconds of sound in the output and its frequency. The null device under the stand-in
+    sets no pace, so render runs dry between frames: digital silence is left out."""
+    data = open(path, 'rb').read() if os.path.exists(path) else b''
+    sound = [x for x in struct.unpack('<%dh' % (len(data) // 2), data)[::2] if x]
+    crossings = sum((a < 0) != (b < 0) for a, b in zip(sound, sound[1:]))
+    return len(sound) / rate, crossings * rate / 2 / max(len(sound), 1)
+
+
+def check(args, folder):
+    output = os.path.join(folder, '_'.join(args) + '.raw')
+    result = subprocess.run([RUN] + args, env=dict(os.environ, OUTPUT=output), capture_output=True, text=True, timeout=600)
+    counts = re.findall(r'Captured (\d+) frames \(\d+ bytes\), rendered (\d+) frames', result.stdout)
+    seconds, frequency = tone(output)
+    ok = result.returncode == 0 and counts and '0' not in counts[-1] and seconds > 0.5 and abs(frequency - 440) < 44
+    if not ok:
+        print(result.stdout + result.stderr[-3000:])
+    print('%s %s: exit %d, frames captured/rendered %s, %.1f s of sound at %.0f Hz' % ('ok' if ok else 'FAIL', ' '.join(args), result.returncode, counts[-1:], seconds, frequency))
+    return ok
+    return True
+
+
+if __name__ == '__main__':
+    with tempfile.TemporaryDirectory() as folder:
+        passed = sum(check(args, folder) for args in RUNS)
+    print('%d passed, %d failed' % (passed, len(RUNS) - passed))
+    sys.exit(passed != len(RUNS))
