@@ -1,7 +1,8 @@
 #!/usr/bin/env python3
-"""Device check: runs the example under Wine with the sound-device stand-in (stubs/wine/run) and
-fails unless frames were captured and rendered and the output holds the input's 440 Hz tone."""
-import os, re, struct, subprocess, sys, tempfile
+"""Device check: runs the example under Wine with the device stand-ins (stubs/wine/run), through
+each API and each ASIO sample type, and fails unless frames were captured and rendered and the
+output holds the input's 440 Hz tone."""
+import os, platform, re, struct, subprocess, sys, tempfile
 
 RUN = os.path.join(os.path.dirname(os.path.abspath(__file__)), '..', 'stubs', 'wine', 'run')
 RUNS = [
@@ -9,6 +10,13 @@ RUNS = [
     ['wave', 'wave', '48000', '2', '3'],
     ['wasapi', 'wasapi', '16000', '1', '3'],  # not the device's format: WASAPI capture converts
 ]
+if platform.machine() != 'aarch64':  # the ASIO stand-in is built for x86_64 only
+    RUNS += [
+        ['asio', 'asio', '48000', '2', '3'],
+        ['asio', 'asio', '16000', '1', '3'],  # both providers resample and convert
+        ['asio', 'asio', '48000', '2', '3', 'Float32LSB'],
+        ['asio', 'asio', '48000', '2', '3', 'Int16LSB'],
+    ]
 
 
 def tone(path, rate=44100):
@@ -22,15 +30,16 @@ def tone(path, rate=44100):
 
 def check(args, folder):
     output = os.path.join(folder, '_'.join(args) + '.raw')
-    result = subprocess.run([RUN] + args, env=dict(os.environ, OUTPUT=output), capture_output=True, text=True, timeout=600)
+    sample_type = {'STUB_ASIO_SAMPLE_TYPE': args[5]} if len(args) > 5 else {}
+    result = subprocess.run([RUN] + args[:5], env=dict(os.environ, OUTPUT=output, **sample_type), capture_output=True, text=True, timeout=600)
     counts = re.findall(r'Captured (\d+) frames \(\d+ bytes\), rendered (\d+) frames', result.stdout)
     seconds, frequency = tone(output)
     ok = result.returncode == 0 and counts and '0' not in counts[-1] and seconds > 0.5 and abs(frequency - 440) < 44
+    ok = ok and (args[0] != 'asio' or 'Label: ASIO Stand-in' in result.stdout)  # the driver's name
     if not ok:
         print(result.stdout + result.stderr[-3000:])
     print('%s %s: exit %d, frames captured/rendered %s, %.1f s of sound at %.0f Hz' % ('ok' if ok else 'FAIL', ' '.join(args), result.returncode, counts[-1:], seconds, frequency))
     return ok
-    return True
 
 
 if __name__ == '__main__':
