@@ -28,10 +28,10 @@ def tone(path, rate=44100, frequency=440, block=220):
     crossings = sum((a < 0) != (b < 0) for a, b in zip(sound, sound[1:]))
     coefficient, shares = 2 * math.cos(2 * math.pi * frequency / rate), [0.0]
     for start in range(0, len(sound) - block + 1, block):
-        s1 = s2 = 0.0
-        for x in sound[start:start + block]:
+        samples, s1, s2 = sound[start:start + block], 0.0, 0.0
+        for x in samples:
             s1, s2 = x + coefficient * s1 - s2, s1
-        shares.append(2 * (s1 * s1 + s2 * s2 - coefficient * s1 * s2) / (block * sum(x * x for x in sound[start:start + block])))
+        shares.append(2 * (s1 * s1 + s2 * s2 - coefficient * s1 * s2) / (block * sum(x * x for x in samples)))
     return len(sound) / rate, crossings * rate / 2 / max(len(sound), 1), sorted(shares)[len(shares) // 2]
 
 
