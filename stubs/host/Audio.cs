@@ -136,16 +136,16 @@ namespace VALMEBEX.IceLink.WebRTC {
         }
 
         private static double Read(AudioBuffer frame, int frameIndex, int inputChannels, int outputChannels, int channel) {
-            var index = frame.Index + frameIndex * inputChannels * 2;
-            if (inputChannels == outputChannels) {
-                return (short)(frame.Data[index + channel * 2] | frame.Data[index + channel * 2 + 1] << 8);
-            }
-            // One side is mono: copy its one channel, or average the others into it.
+            // The same channel count reads the channel itself; one side mono copies its one
+            // channel, or averages the others into it.
+            var first = inputChannels == outputChannels ? channel : 0;
+            var count = inputChannels == outputChannels ? 1 : inputChannels;
+            var index = frame.Index + (frameIndex * inputChannels + first) * 2;
             var sum = 0.0;
-            for (var i = 0; i < inputChannels; i++) {
+            for (var i = 0; i < count; i++) {
                 sum += (short)(frame.Data[index + i * 2] | frame.Data[index + i * 2 + 1] << 8);
             }
-            return sum / inputChannels;
+            return sum / count;
         }
     }
 }
