@@ -65,14 +65,17 @@ namespace VALMEBEX.IceLink.WebRTC.NAudio {
             if (_Instance == null) {
                 lock (_InstanceLock) {
                     if (_Instance == null) {
-                        _Instance = new NAudioAsioService();
-                        _Instance._CaptureClockRate = AudioCodec.CaptureClockRate;
-                        _Instance._CaptureChannels = AudioCodec.CaptureChannels;
+                        var instance = new NAudioAsioService();
+                        instance._CaptureClockRate = AudioCodec.CaptureClockRate;
+                        instance._CaptureChannels = AudioCodec.CaptureChannels;
                         // Render takes the capture format, so InitRecordAndPlayback gets one rate
                         // for both directions.
-                        _Instance._RenderClockRate = _Instance._CaptureClockRate; // assume same
-                        _Instance._RenderChannels = _Instance._CaptureChannels; // assume same
-                        _Instance._RenderLatency = renderLatency;
+                        instance._RenderClockRate = instance._CaptureClockRate; // assume same
+                        instance._RenderChannels = instance._CaptureChannels; // assume same
+                        instance._RenderLatency = renderLatency;
+                        // Published only once set, so a thread that skips the lock never sees
+                        // zero rates and channels.
+                        _Instance = instance;
                     }
                 }
             }
@@ -83,15 +86,25 @@ namespace VALMEBEX.IceLink.WebRTC.NAudio {
         internal bool Start() {
             lock (ServiceLock) {
                 Count++;
-                // Only the first Start opens the driver. If opening fails, the count is rolled
-                // back so that a later Start tries again.
+                // Only the first Start opens the driver. If opening fails or throws, the count is
+                // rolled back and a partly opened driver is released, so that a later Start tries
+                // again.
                 if (Count <= 1) {
-                    if (!StartInternal()) {
-                        Count--;
-                        return false;
+                    try {
+                        if (!StartInternal()) {
+                            Count--;
+                            return false;
+                        }
+                        else {
+                            return true;
+                        }
                     }
-                    else {
-                        return true;
+                    catch {
+                        Count--;
+                        if (AsioOut != null) {
+                            AsioOut.Dispose();
+                        }
+                        throw;
                     }
                 }
                 else {

@@ -177,9 +177,10 @@ namespace VALMEBEX.IceLink.WebRTC.NAudio {
             }
             Label = endPoint.FriendlyName;
             WasapiIn = new WasapiCapture(endPoint);
-            // Only 32-bit float and 16-bit formats are handled below. Throwing here lets Start
-            // fall back to the next API.
+            // Only 32-bit float and 16-bit formats are handled below. Releasing the capture and
+            // throwing here lets Start fall back to the next API.
             if (WasapiIn.WaveFormat.BitsPerSample != 32 && WasapiIn.WaveFormat.BitsPerSample != 16) {
+                WasapiIn.Dispose();
                 throw new Exception(string.Format("WASAPI wave format not supported ({0} bits per sample).", WasapiIn.WaveFormat.BitsPerSample));
             }
             WasapiIn.DataAvailable += WasapiIn_DataAvailable;
@@ -238,7 +239,7 @@ namespace VALMEBEX.IceLink.WebRTC.NAudio {
             // Wave recording asks for the call's format directly, so no conversion is needed in
             // its callback.
             WaveIn.BufferMilliseconds = 100;
-            WaveIn.NumberOfBuffers = 1;
+            WaveIn.NumberOfBuffers = 2;
             WaveIn.DataAvailable += WaveIn_DataAvailable;
             if (DesiredDeviceNumber != null) {
                 WaveIn.DeviceNumber = DesiredDeviceNumber.Value;

@@ -68,6 +68,9 @@ namespace VALMEBEX.IceLink.WebRTC.NAudio {
                 }
                 catch (Exception ex) {
                     Log.Error(string.Format("{0} audio render could not be initialized.", Enum.GetName(typeof(NAudioRenderAPI), api)), ex);
+                    // The output that failed is released before the next API is tried.
+                    API = api;
+                    Destroy();
                     continue;
                 }
                 return;

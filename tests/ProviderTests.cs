@@ -34,10 +34,15 @@ public class ProviderTests {
     }
 
     [Fact]
-    public void AsioLatencyIsSetOnlyBeforeTheFirstInstance() {
+    public void AsioLatencyIsSetOnlyBeforeTheFirstInstanceAndAFailedOpenIsRetried() {
         NAudioAsioService.Initialize(50);
         Assert.Equal(50, NAudioAsioService.Instance.RenderLatency);
         NAudioAsioService.Initialize(80);
         Assert.Equal(50, NAudioAsioService.Instance.RenderLatency);
+
+        // No ASIO driver: a failed open counts no provider, so the next Initialize opens again.
+        var capture = new NAudioAsioCaptureProvider { DesiredClockRate = 48000, DesiredChannels = 2 };
+        Assert.ThrowsAny<Exception>(() => capture.Initialize(new AudioCaptureInitializeArgs()));
+        Assert.ThrowsAny<Exception>(() => capture.Initialize(new AudioCaptureInitializeArgs()));
     }
 }
