@@ -272,14 +272,14 @@ namespace VALMEBEX.IceLink.WebRTC.NAudio {
             }
             else {
                 var offset = 0;
-                var offset23 = 0;
+                var outputOffset = 0;
                 for (var i = 0; i < samplesPerBuffer; i++) {
                     foreach (var inputBuffer in inputBuffers) {
                         // offset steps through each channel's buffer one sample at a time, and
-                        // offset23 steps through the interleaved output. With 2 channels of 4-byte
-                        // samples, the second sample of channel 1 lands at output byte 12.
-                        System.Runtime.InteropServices.Marshal.Copy(new IntPtr(inputBuffer.ToInt64() + offset), outputBuffer, offset23, sampleLength);
-                        offset23 += sampleLength;
+                        // outputOffset steps through the interleaved output. With 2 channels of
+                        // 4-byte samples, the second sample of channel 1 lands at output byte 12.
+                        System.Runtime.InteropServices.Marshal.Copy(new IntPtr(inputBuffer.ToInt64() + offset), outputBuffer, outputOffset, sampleLength);
+                        outputOffset += sampleLength;
                     }
                     offset += sampleLength;
                 }
