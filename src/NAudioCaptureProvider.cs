@@ -163,10 +163,10 @@ namespace VALMEBEX.IceLink.WebRTC.NAudio {
             if (endPoint == null && Selector != null) {
                 var endPoints = enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active);
                 for (var i = 0; i < endPoints.Count; i++) {
-                    var endPoint2 = endPoints[i];
-                    if (Selector(endPoint2.FriendlyName)) {
+                    var candidate = endPoints[i];
+                    if (Selector(candidate.FriendlyName)) {
                         DeviceNumber = i;
-                        endPoint = endPoint2;
+                        endPoint = candidate;
                         break;
                     }
                 }
@@ -207,20 +207,20 @@ namespace VALMEBEX.IceLink.WebRTC.NAudio {
             }
 
             byte[] data;
-            int offset = 0;
+            int length;
             if (WasapiIn.WaveFormat.BitsPerSample == 32) {
                 // 32-bit float samples are reduced to 16 bits, which halves the byte count. For
                 // example, 3840 recorded bytes become 960 samples and 1920 bytes.
                 var sampleCount = e.BytesRecorded / 4;
                 FloatBytesToShortBytes(e.Buffer, 0, WasapiInBuffer, 0, sampleCount);
                 data = WasapiInBuffer;
-                offset = sampleCount * 2;
+                length = sampleCount * 2;
             }
             else {
                 data = e.Buffer;
-                offset = e.BytesRecorded;
+                length = e.BytesRecorded;
             }
-            using (var memStream = new MemoryStream(data, 0, offset)) {
+            using (var memStream = new MemoryStream(data, 0, length)) {
                 // The source is described as 16-bit at the device's own rate and channel count, so
                 // the conversion stream resamples to the rate and channels the call wants.
                 var srcWaveFormat = new WaveFormat(WasapiIn.WaveFormat.SampleRate, 16, WasapiIn.WaveFormat.Channels);
