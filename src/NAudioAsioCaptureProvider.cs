@@ -81,9 +81,7 @@ namespace VALMEBEX.IceLink.WebRTC.NAudio {
         /// </summary>
         /// <returns>The device names.</returns>
         public override string[] GetDeviceNames() {
-            string[] devices = new string[1];
-            devices[0] = Service.Label;
-            return devices;
+            return new string[] { Service.Label };
         }
     }
 }
